@@ -1,0 +1,122 @@
+/*
+ * Stand-in for Lordatia, the desktop app the launcher manages. It keeps its data in
+ * %APPDATA%\LordatiaData, logs every start's arguments to launch.log there, runs one instance per
+ * data folder (its PID in LordatiaData\lockfile, held while it runs), shows one window titled
+ * "Lordatia" and starts one helper child of itself, so the launcher has a process tree to watch.
+ */
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+
+[assembly: AssemblyVersion("1.0.0")]
+[assembly: AssemblyFileVersion("1.0.0")]
+
+internal static class Lordatia
+{
+    static FileStream _lock;
+    static string _lockPath;
+
+    [STAThread]
+    static int Main(string[] args)
+    {
+        if (args.Length == 2 && args[0] == "--helper") return RunHelper(int.Parse(args[1]));
+
+        // Read the variable itself: Mono's GetFolderPath ignores APPDATA.
+        string dataDir = Path.Combine(Environment.GetEnvironmentVariable("APPDATA") ?? ".", "LordatiaData");
+        Directory.CreateDirectory(dataDir);
+        AppendLine(Path.Combine(dataDir, "launch.log"), string.Join(" ", args));
+
+        _lockPath = Path.Combine(dataDir, "lockfile");
+        if (!TakeLock()) return 0;   // another instance owns this data folder
+        Application.ApplicationExit += delegate { ReleaseLock(); };
+
+        Process.Start(new ProcessStartInfo(Assembly.GetEntryAssembly().Location,
+            "--helper " + Process.GetCurrentProcess().Id) { UseShellExecute = false });
+
+        Form form = new Form { Text = "Lordatia", ClientSize = new Size(520, 120) };
+        form.Controls.Add(new Label { Text = "Data folder: " + dataDir, Location = new Point(12, 16), AutoSize = true });
+        form.Controls.Add(new Label { Text = "Arguments: " + string.Join(" ", args), Location = new Point(12, 48), AutoSize = true });
+        form.FormClosed += delegate { ReleaseLock(); };
+        Application.Run(form);
+        ReleaseLock();
+        return 0;
+    }
+
+    // Mono does not lock files across processes, so the lock is the PID written in the file,
+    // and a file whose PID is gone is stale and taken over.
+    static bool TakeLock()
+    {
+        for (int tries = 0; tries < 3; tries++)
+        {
+            try
+            {
+                _lock = new FileStream(_lockPath, FileMode.CreateNew, FileAccess.Write, FileShare.Read | FileShare.Delete);
+                byte[] pid = Encoding.ASCII.GetBytes(Process.GetCurrentProcess().Id.ToString());
+                _lock.Write(pid, 0, pid.Length);
+                _lock.Flush();
+                return true;
+            }
+            catch (IOException)
+            {
+                int pid;
+                string text = ReadOrEmpty(_lockPath);
+                // An empty file may be a rival that has created it but not yet written its PID.
+                if (text.Length == 0) { Thread.Sleep(200); text = ReadOrEmpty(_lockPath); }
+                if (int.TryParse(text, out pid) && IsAlive(pid)) return false;
+                try { File.Delete(_lockPath); } catch (IOException) { }
+            }
+        }
+        return false;
+    }
+
+    // Mono appends by seeking to the end, not with O_APPEND, so starts at the same moment would
+    // overwrite each other's line: a guard file made with CreateNew lets one append at a time.
+    static void AppendLine(string path, string line)
+    {
+        string guard = path + ".guard";
+        for (int tries = 0; tries < 40; tries++)   // a guard left by a crash is ignored after 2 s
+        {
+            try { new FileStream(guard, FileMode.CreateNew).Dispose(); break; }
+            catch (IOException) { Thread.Sleep(50); }
+        }
+        try { File.AppendAllText(path, line + "\n"); }
+        finally { try { File.Delete(guard); } catch (IOException) { } }
+    }
+
+    static string ReadOrEmpty(string path)
+    {
+        try { return File.ReadAllText(path).Trim(); } catch (IOException) { return ""; }
+    }
+
+    static void ReleaseLock()
+    {
+        if (_lock == null) return;
+        _lock.Dispose();
+        _lock = null;
+        try { File.Delete(_lockPath); } catch (IOException) { }
+    }
+
+    static bool IsAlive(int pid)
+    {
+        try
+        {
+            using (Process p = Process.GetProcessById(pid)) return !p.HasExited;
+        }
+        catch (Exception)
+        {
+            return false;   // GetProcessById throws for a PID that is gone
+        }
+    }
+
+    // The helper has no window, no log and no lock: it only lives as long as its parent.
+    static int RunHelper(int parentPid)
+    {
+        while (IsAlive(parentPid)) Thread.Sleep(500);
+        return 0;
+    }
+}
