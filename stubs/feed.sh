@@ -12,10 +12,7 @@ port=$1
 launcher=$(realpath "$2")
 cd "$(dirname "$0")/.."
 
-# Only the app is needed here, so only build.sh's mcs step runs.
-mkdir -p build/lordatia
-mcs -nologo -target:winexe -r:System.Windows.Forms -r:System.Drawing \
-    -out:build/lordatia/Lordatia.exe stubs/lordatia/Lordatia.cs
+bash stubs/build.sh
 
 # The version is declared once, in the stand-in's AssemblyFileVersion, which is what the launcher
 # reads back from App/Lordatia.exe.
