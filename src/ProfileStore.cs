@@ -34,10 +34,7 @@ internal sealed class ProfileStore
 
     public static ProfileStore Load(string path)
     {
-        ProfileStore store = JsonFile.Load<ProfileStore>(path);
-        if (store.Profiles == null) store.Profiles = new List<ProfileItem>();
-        if (store.DefaultProfileId == null) store.DefaultProfileId = "";
-        return store;
+        return JsonFile.Load<ProfileStore>(path);
     }
 
     public void Save(string path)

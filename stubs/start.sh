@@ -8,9 +8,9 @@ cd "$(dirname "$0")/.."
 root=$PWD
 port=${LORDATIA_FEED_PORT:-8765}
 dotnet build src/Lordatia.Launcher.csproj -c Release -nologo -v q
-bash stubs/build.sh
 mkdir -p run/Profiles
 cp src/bin/Release/net48/Lordatia.Launcher.exe run/
+# The feed script also builds the Win32 and Lordatia stand-ins before it serves.
 bash stubs/feed.sh "$port" run/Lordatia.Launcher.exe &
 feed=$!
 trap 'kill $feed 2>/dev/null' EXIT

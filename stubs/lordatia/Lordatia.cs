@@ -29,7 +29,7 @@ internal static class Lordatia
         // Read the variable itself: Mono's GetFolderPath ignores APPDATA.
         string dataDir = Path.Combine(Environment.GetEnvironmentVariable("APPDATA") ?? ".", "LordatiaData");
         Directory.CreateDirectory(dataDir);
-        AppendLine(Path.Combine(dataDir, "launch.log"), string.Join(" ", args));
+        File.AppendAllText(Path.Combine(dataDir, "launch.log"), string.Join(" ", args) + "\n");
 
         _lockPath = Path.Combine(dataDir, "lockfile");
         if (!TakeLock()) return 0;   // another instance owns this data folder
@@ -65,27 +65,11 @@ internal static class Lordatia
             {
                 int pid;
                 string text = ReadOrEmpty(_lockPath);
-                // An empty file may be a rival that has created it but not yet written its PID.
-                if (text.Length == 0) { Thread.Sleep(200); text = ReadOrEmpty(_lockPath); }
                 if (int.TryParse(text, out pid) && IsAlive(pid)) return false;
                 try { File.Delete(_lockPath); } catch (IOException) { }
             }
         }
         return false;
-    }
-
-    // Mono appends by seeking to the end, not with O_APPEND, so starts at the same moment would
-    // overwrite each other's line: a guard file made with CreateNew lets one append at a time.
-    static void AppendLine(string path, string line)
-    {
-        string guard = path + ".guard";
-        for (int tries = 0; tries < 40; tries++)   // a guard left by a crash is ignored after 2 s
-        {
-            try { new FileStream(guard, FileMode.CreateNew).Dispose(); break; }
-            catch (IOException) { Thread.Sleep(50); }
-        }
-        try { File.AppendAllText(path, line + "\n"); }
-        finally { try { File.Delete(guard); } catch (IOException) { } }
     }
 
     static string ReadOrEmpty(string path)
