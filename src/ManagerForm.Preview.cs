@@ -162,6 +162,9 @@ internal sealed partial class ManagerForm
 
             // When editing, the preview starts from the same cached image the card uses.
             Image previewImg = isEdit ? GetProfileAvatarImage(existing) : null;
+            // A picked image belongs to the dialog, unlike the cached one, and is disposed by it.
+            Image pickedImg = null;
+            dlg.Disposed += delegate { if (pickedImg != null) pickedImg.Dispose(); };
             RoundedPanel previewBox = new RoundedPanel();
             previewBox.Location = new Point(Ui.S(24), Ui.S(228));
             previewBox.Size = new Size(Ui.S(392), Ui.S(60));
@@ -253,6 +256,8 @@ internal sealed partial class ManagerForm
                             using (MemoryStream ms = new MemoryStream(bytes))
                             using (Image raw = Image.FromStream(ms))
                                 previewImg = new Bitmap(raw);
+                            if (pickedImg != null) pickedImg.Dispose();
+                            pickedImg = previewImg;
                             previewBox.Invalidate();
                         }
                         catch { /* unreadable as image: we keep the old preview */ }
@@ -264,7 +269,12 @@ internal sealed partial class ManagerForm
             clearBtn.Location = new Point(Ui.S(168), Ui.S(160)); clearBtn.Size = new Size(Ui.S(112), Ui.S(32));
             // Removal only resets the dialog state; the file is deleted on Save, and only when
             // editing.
-            clearBtn.Click += delegate { pickedImagePath = null; clearAvatar = true; previewImg = null; previewBox.Invalidate(); };
+            clearBtn.Click += delegate
+            {
+                pickedImagePath = null; clearAvatar = true; previewImg = null; previewBox.Invalidate();
+                if (pickedImg != null) pickedImg.Dispose();
+                pickedImg = null;
+            };
 
             Label prevLbl = Ui.CaptionLabel("PREVIEW", 24, 206);
 
