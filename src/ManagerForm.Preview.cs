@@ -269,12 +269,8 @@ internal sealed partial class ManagerForm
             clearBtn.Location = new Point(Ui.S(168), Ui.S(160)); clearBtn.Size = new Size(Ui.S(112), Ui.S(32));
             // Removal only resets the dialog state; the file is deleted on Save, and only when
             // editing.
-            clearBtn.Click += delegate
-            {
-                pickedImagePath = null; clearAvatar = true; previewImg = null; previewBox.Invalidate();
-                if (pickedImg != null) pickedImg.Dispose();
-                pickedImg = null;
-            };
+            clearBtn.Click += delegate { pickedImagePath = null; clearAvatar = true; previewImg = null; previewBox.Invalidate(); };
+            clearBtn.Click += delegate { if (pickedImg != null) pickedImg.Dispose(); pickedImg = null; };
 
             Label prevLbl = Ui.CaptionLabel("PREVIEW", 24, 206);
 

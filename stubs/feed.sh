@@ -20,11 +20,7 @@ version=$(sed -n 's/^\[assembly: AssemblyFileVersion("\([^"]*\)")\]/\1/p' stubs/
 [ -n "$version" ] || { echo "no AssemblyFileVersion in stubs/lordatia/Lordatia.cs" >&2; exit 1; }
 
 # The launcher's own assembly version, so the feed offers no update unless a newer exe is given.
-if command -v monodis >/dev/null; then
-    launcher_version=$(monodis --assembly "$launcher" | sed -n 's/^Version: *//p')
-else
-    launcher_version=$(ikdasm -assembly "$launcher" | sed -n 's/^Version: *//p')
-fi
+launcher_version=$(ikdasm -assembly "$launcher" | sed -n 's/^Version: *//p')
 [ -n "$launcher_version" ] || { echo "no assembly version in $launcher" >&2; exit 1; }
 
 rm -rf build/feed

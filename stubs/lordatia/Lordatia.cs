@@ -33,7 +33,6 @@ internal static class Lordatia
 
         _lockPath = Path.Combine(dataDir, "lockfile");
         if (!TakeLock()) return 0;   // another instance owns this data folder
-        Application.ApplicationExit += delegate { ReleaseLock(); };
 
         Process.Start(new ProcessStartInfo(Assembly.GetEntryAssembly().Location,
             "--helper " + Process.GetCurrentProcess().Id) { UseShellExecute = false });
@@ -41,7 +40,6 @@ internal static class Lordatia
         Form form = new Form { Text = "Lordatia", ClientSize = new Size(520, 120) };
         form.Controls.Add(new Label { Text = "Data folder: " + dataDir, Location = new Point(12, 16), AutoSize = true });
         form.Controls.Add(new Label { Text = "Arguments: " + string.Join(" ", args), Location = new Point(12, 48), AutoSize = true });
-        form.FormClosed += delegate { ReleaseLock(); };
         Application.Run(form);
         ReleaseLock();
         return 0;
@@ -51,37 +49,19 @@ internal static class Lordatia
     // and a file whose PID is gone is stale and taken over.
     static bool TakeLock()
     {
-        for (int tries = 0; tries < 3; tries++)
-        {
-            try
-            {
-                _lock = new FileStream(_lockPath, FileMode.CreateNew, FileAccess.Write, FileShare.Read | FileShare.Delete);
-                byte[] pid = Encoding.ASCII.GetBytes(Process.GetCurrentProcess().Id.ToString());
-                _lock.Write(pid, 0, pid.Length);
-                _lock.Flush();
-                return true;
-            }
-            catch (IOException)
-            {
-                int pid;
-                string text = ReadOrEmpty(_lockPath);
-                if (int.TryParse(text, out pid) && IsAlive(pid)) return false;
-                try { File.Delete(_lockPath); } catch (IOException) { }
-            }
-        }
-        return false;
-    }
-
-    static string ReadOrEmpty(string path)
-    {
-        try { return File.ReadAllText(path).Trim(); } catch (IOException) { return ""; }
+        int owner;
+        string text = File.Exists(_lockPath) ? File.ReadAllText(_lockPath).Trim() : "";
+        if (int.TryParse(text, out owner) && IsAlive(owner)) return false;
+        _lock = new FileStream(_lockPath, FileMode.Create, FileAccess.Write, FileShare.Read | FileShare.Delete);
+        byte[] pid = Encoding.ASCII.GetBytes(Process.GetCurrentProcess().Id.ToString());
+        _lock.Write(pid, 0, pid.Length);
+        _lock.Flush();
+        return true;
     }
 
     static void ReleaseLock()
     {
-        if (_lock == null) return;
         _lock.Dispose();
-        _lock = null;
         try { File.Delete(_lockPath); } catch (IOException) { }
     }
 

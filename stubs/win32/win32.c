@@ -51,28 +51,19 @@ typedef struct
 
 /* ---- processes, from /proc ---- */
 
-/* The tag tells CloseHandle what it frees and lets the entries reject a handle of the other kind. */
-enum { KIND_SNAPSHOT = 0x70616e73, KIND_PROCESS = 0x636f7270 };
-
 typedef struct
 {
     uint32_t pid, ppid;
     char name[64];
 } Entry;
 
+/* One type serves both handle kinds: a process (pid) and a snapshot (entries). */
 typedef struct
 {
-    int kind;
     int pid;
     size_t count, next;
     Entry *entries;
 } Handle;
-
-static Handle *as_handle(HANDLE h, int kind)
-{
-    Handle *p = h;
-    return h && h != INVALID_HANDLE_VALUE && p->kind == kind ? p : NULL;
-}
 
 /* Reads name, state and parent pid from /proc/PID/stat. The name is taken between the first '('
  * and the last ')' since it may itself hold spaces and parentheses. */
@@ -200,20 +191,15 @@ HANDLE OpenProcess(uint32_t desiredAccess, WINBOOL inherit, int pid)
         return NULL;
     Handle *p = calloc(1, sizeof *p);
     if (p)
-    {
-        p->kind = KIND_PROCESS;
         p->pid = pid;
-    }
     return p;
 }
 
 WINBOOL GetExitCodeProcess(HANDLE h, uint32_t *code)
 {
-    Handle *p = as_handle(h, KIND_PROCESS);
+    Handle *p = h;
     char state;
     int ppid;
-    if (!p || !code)
-        return 0;
     // A zombie has exited and only waits to be reaped; the real exit code is not ours to read.
     *code = read_stat(p->pid, NULL, 0, &state, &ppid) && state != 'Z' && state != 'X' ? STILL_ACTIVE : 0;
     return 1;
@@ -221,9 +207,9 @@ WINBOOL GetExitCodeProcess(HANDLE h, uint32_t *code)
 
 WINBOOL QueryFullProcessImageNameW(HANDLE h, int flags, WCHAR *name, int *size)
 {
-    Handle *p = as_handle(h, KIND_PROCESS);
+    Handle *p = h;
     char path[PATH_MAX];
-    if (!p || !name || !size || !image_path(p->pid, path))
+    if (!image_path(p->pid, path))
         return 0;
     int n = to_utf16(path, name, *size);
     if (n < 0)
@@ -244,7 +230,6 @@ HANDLE CreateToolhelp32Snapshot(uint32_t flags, uint32_t pid)
             closedir(dir);
         return INVALID_HANDLE_VALUE;
     }
-    s->kind = KIND_SNAPSHOT;
     size_t cap = 0;
     struct dirent *d;
     while ((d = readdir(dir)))
@@ -275,7 +260,7 @@ HANDLE CreateToolhelp32Snapshot(uint32_t flags, uint32_t pid)
  * (Mono may load both libraries into the global symbol scope). */
 static WINBOOL next_entry(Handle *s, PROCESSENTRY32W *entry)
 {
-    if (!s || !entry || entry->dwSize < sizeof *entry || s->next >= s->count)
+    if (entry->dwSize < sizeof *entry || s->next >= s->count)
         return 0;
     Entry *e = &s->entries[s->next++];
     uint32_t size = entry->dwSize;
@@ -290,22 +275,19 @@ static WINBOOL next_entry(Handle *s, PROCESSENTRY32W *entry)
 
 WINBOOL Process32FirstW(HANDLE h, PROCESSENTRY32W *entry)
 {
-    Handle *s = as_handle(h, KIND_SNAPSHOT);
-    if (s)
-        s->next = 0;
+    Handle *s = h;
+    s->next = 0;
     return next_entry(s, entry);
 }
 
 WINBOOL Process32NextW(HANDLE h, PROCESSENTRY32W *entry)
 {
-    return next_entry(as_handle(h, KIND_SNAPSHOT), entry);
+    return next_entry(h, entry);
 }
 
 WINBOOL CloseHandle(HANDLE h)
 {
-    Handle *p = as_handle(h, KIND_SNAPSHOT);
-    if (!p && !(p = as_handle(h, KIND_PROCESS)))
-        return 0;
+    Handle *p = h;
     free(p->entries);
     free(p);
     return 1;
