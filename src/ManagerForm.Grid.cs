@@ -301,7 +301,7 @@ internal sealed partial class ManagerForm
         // is 176, perRow = (620 - 32) / 176 = 3, rowWidth = 3 * 176 - 12 = 516, so left = (620 -
         // 516) / 2 = 52. Only the left padding centers the row; the right padding stays 0.
         int cardStep = Ui.S(164) + Ui.S(12);     // card width + right margin
-        int sideMargin = Ui.S(16);               // minimum margin each side
+        int sideMargin = Ui.S(GridMinSide);      // minimum margin each side
         int clientW = _gridPanel.ClientSize.Width;
         // A zero width, as while minimized, leaves the current padding untouched.
         if (clientW <= 0) return;
@@ -327,7 +327,7 @@ internal sealed partial class ManagerForm
         int rowStep = Ui.S(184) + Ui.S(12);
         // The usable row width leaves 16 on each side plus a vertical scrollbar, so the row count
         // holds even when a scrollbar appears.
-        int clientW = ClientSize.Width - Ui.S(16) * 2 - SystemInformation.VerticalScrollBarWidth;
+        int clientW = ClientSize.Width - Ui.S(GridMinSide) * 2 - SystemInformation.VerticalScrollBarWidth;
         int perRow = Math.Max(1, clientW / cardStep);
         // Ceiling division: 7 cards at 3 per row gives (7 + 2) / 3 = 3 rows.
         int rows = (cardCount + perRow - 1) / perRow;
