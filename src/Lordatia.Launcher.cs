@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.IO.Compression;
 using System.Windows.Forms;
 
 sealed class ThemedMenuRenderer : ToolStripProfessionalRenderer

@@ -185,7 +185,7 @@ internal sealed partial class ManagerForm
         _gridPanel.Controls.Remove(old);
         // Disposal is deferred because this refresh can run from inside a handler of the old card,
         // such as its context menu.
-        DisposeLater(new List<IDisposable> { (IDisposable)old });
+        DisposeLater(new List<IDisposable> { old });
         // The map must point at the control now in the panel, or the next RefreshCard would not
         // find it and would force a full rebuild.
         _cards[profile.Id] = fresh;

@@ -11,7 +11,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 internal sealed partial class ManagerForm : Form
 {
@@ -52,7 +51,7 @@ internal sealed partial class ManagerForm : Form
         LauncherCore.SetAutostart(_launcherExe, _settings.StartWithWindows);
 
         // Automatic scaling is off; all sizes come from explicit Ui.S calls.
-        AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
+        AutoScaleMode = AutoScaleMode.None;
         Text = "Lordatia Portable"; ClientSize = new Size(Ui.S(620), Ui.S(500));
         MinimumSize = new Size(Ui.S(420), Ui.S(360));
         // Runs after MinimumSize is set, so the saved size is clamped against it.
