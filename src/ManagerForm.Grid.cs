@@ -697,7 +697,7 @@ internal sealed partial class ManagerForm
         }
         catch (Exception ex)
         {
-            MessageBox.Show("Failed to launch Lordatia:\n\n" + ex.Message, "Lordatia Portable", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+            MessageBox.Show("Failed to launch Lordatia:\n\n" + ex.Message, "Lordatia Portable", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 
@@ -747,11 +747,11 @@ internal sealed partial class ManagerForm
         if (IsProfileRunning(profile.Id))
         {
             MessageBox.Show("Profile '" + profile.Name + "' is running.\n\nQuit Lordatia for this profile first, then delete it.",
-                "Lordatia Portable", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                "Lordatia Portable", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
         if (MessageBox.Show("Delete profile '" + profile.Name + "'?\n\nThis permanently removes its login and all local data.",
-                "Delete profile", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) != DialogResult.Yes)
+                "Delete profile", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
             return;
 
         string dir = LauncherCore.GetProfileDir(_portableRoot, profile.Id);
@@ -759,7 +759,7 @@ internal sealed partial class ManagerForm
         if (dir == null)
         {
             MessageBox.Show("This profile has an invalid id ('" + profile.Id + "'), so its folder was not touched.",
-                "Lordatia Portable", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                "Lordatia Portable", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return;
         }
 
@@ -784,7 +784,7 @@ internal sealed partial class ManagerForm
         if (Directory.Exists(dir))
         {
             MessageBox.Show("Could not delete the profile folder:\n\n" + (lastError != null ? lastError.Message : "Unknown error.") +
-                "\n\nQuit Lordatia for this profile and try again.", "Lordatia Portable", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                "\n\nQuit Lordatia for this profile and try again.", "Lordatia Portable", MessageBoxButtons.OK, MessageBoxIcon.Error);
             RenderProfiles();
             return;
         }
