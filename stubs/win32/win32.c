@@ -404,6 +404,24 @@ static WINBOOL viewable(Window w)
     return XGetWindowAttributes(dpy, w, &a) && a.map_state == IsViewable;
 }
 
+/* The window a window manager manages within w: w or one below it whose WM_STATE is normal or
+ * iconic, or 0. Looks two levels down, enough for a frame and a wrapper, so that without a window
+ * manager the many child windows of a form are not all walked. */
+static Window client_in(Window w, int depth)
+{
+    Window root, parent, *kids = NULL, found = 0;
+    unsigned int n = 0;
+    if (prop32(w, "WM_STATE"))
+        return w;
+    if (depth == 0 || !XQueryTree(dpy, w, &root, &parent, &kids, &n))
+        return 0;
+    for (unsigned int i = n; !found && i-- > 0;)
+        found = client_in(kids[i], depth - 1);
+    if (kids)
+        XFree(kids);
+    return found;
+}
+
 WINBOOL EnumWindows(WINBOOL (*callback)(HWND, intptr_t), intptr_t lParam)
 {
     Window root, parent, *kids = NULL, *list = NULL;
@@ -412,7 +430,15 @@ WINBOOL EnumWindows(WINBOOL (*callback)(HWND, intptr_t), intptr_t lParam)
         return 0;
     WINBOOL ok = XQueryTree(dpy, DefaultRootWindow(dpy), &root, &parent, &kids, &n) != 0;
     if (ok && n && (list = malloc(n * sizeof *list)))
-        memcpy(list, kids, n * sizeof *list);
+    {
+        // A reparenting window manager puts each top-level window in a frame of its own; the
+        // window inside it is the one Windows would list.
+        for (unsigned int i = 0; i < n; i++)
+        {
+            Window client = client_in(kids[i], 2);
+            list[i] = client ? client : kids[i];
+        }
+    }
     if (kids)
         XFree(kids);
     x_end(0);
@@ -449,7 +475,8 @@ WINBOOL IsWindowVisible(HWND hwnd)
 {
     if (!x_begin())
         return 0;
-    WINBOOL visible = viewable(WIN(hwnd));
+    // A minimised window stays visible on Windows; a window manager unmaps it.
+    WINBOOL visible = viewable(WIN(hwnd)) || prop32(WIN(hwnd), "WM_STATE") == IconicState;
     x_end(0);
     return visible;
 }
@@ -487,12 +514,30 @@ WINBOOL ShowWindow(HWND hwnd, int cmd)
     return was;
 }
 
+/* Sends target a client message of the given type about w, with a first value and the time. */
+static WINBOOL client_message(Window target, long mask, Window w, const char *type, long first)
+{
+    XEvent ev;
+    memset(&ev, 0, sizeof ev);
+    ev.xclient.type = ClientMessage;
+    ev.xclient.window = w;
+    ev.xclient.message_type = XInternAtom(dpy, type, False);
+    ev.xclient.format = 32;
+    ev.xclient.data.l[0] = first;
+    ev.xclient.data.l[1] = CurrentTime;
+    return XSendEvent(dpy, target, False, mask, &ev) != 0;
+}
+
 WINBOOL SetForegroundWindow(HWND hwnd)
 {
     if (!x_begin())
         return 0;
     XRaiseWindow(dpy, WIN(hwnd));
     XSetInputFocus(dpy, WIN(hwnd), RevertToParent, CurrentTime);
+    // A window manager raises the frame only when asked to activate the window; source 2 (a
+    // pager) is not held back as focus stealing.
+    client_message(DefaultRootWindow(dpy), SubstructureRedirectMask | SubstructureNotifyMask,
+                   WIN(hwnd), "_NET_ACTIVE_WINDOW", 2);
     return x_end(1);
 }
 
@@ -502,14 +547,7 @@ WINBOOL PostMessageW(HWND hwnd, uint32_t msg, uintptr_t wParam, intptr_t lParam)
     // into WM_CLOSE for the form.
     if (msg != WM_CLOSE || !x_begin())
         return 0;
-    XEvent ev;
-    memset(&ev, 0, sizeof ev);
-    ev.xclient.type = ClientMessage;
-    ev.xclient.window = WIN(hwnd);
-    ev.xclient.message_type = XInternAtom(dpy, "WM_PROTOCOLS", False);
-    ev.xclient.format = 32;
-    ev.xclient.data.l[0] = (long)XInternAtom(dpy, "WM_DELETE_WINDOW", False);
-    ev.xclient.data.l[1] = CurrentTime;
-    WINBOOL sent = XSendEvent(dpy, WIN(hwnd), False, NoEventMask, &ev) != 0;
+    WINBOOL sent = client_message(WIN(hwnd), NoEventMask, WIN(hwnd), "WM_PROTOCOLS",
+                                  (long)XInternAtom(dpy, "WM_DELETE_WINDOW", False));
     return x_end(1) && sent;
 }
